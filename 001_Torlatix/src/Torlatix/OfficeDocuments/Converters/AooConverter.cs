@@ -98,7 +98,7 @@ namespace Torlatix.OfficeDocuments.Converters
                 throw new FileNotFoundException();
             }
 
-            _mutex.Wait();
+            _mutex.WaitOne();
             try
             {
                 toPdfThread(inputFile, outputFile, extension);
@@ -138,7 +138,6 @@ namespace Torlatix.OfficeDocuments.Converters
                     _mutex.Dispose();
                     _loader = null;
                     _listTempFiles = null;
-                    _key = null;
                     Trace.TraceInformation("Resource has been disposed...");
                 }
             }
@@ -626,12 +625,15 @@ namespace Torlatix.OfficeDocuments.Converters
                 case Extension.TXT:
                 case Extension.RTF:
                 case Extension.HTML:
+                case Extension.Odt:
                     return "writer_pdf_Export";
                 case Extension.XLS:
                 case Extension.XLSX:
+                case Extension.Ods:
                     return "calc_pdf_Export";
                 case Extension.PPT:
                 case Extension.PPTX:
+                case Extension.Odp:
                     return "impress_pdf_Export";
             }
             return null;
