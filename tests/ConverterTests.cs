@@ -116,25 +116,30 @@ namespace Tests
         }
 
         /// <summary>
-        /// The first office that starts is killed, so the whole-document store fails.
+        /// The first office that starts in each conversion is killed, so the whole-document store
+        /// fails. The second conversion on the same converter starts again at the first range.
         /// </summary>
         [Fact]
         public void DisposedStoreFallsBackToMergedPageRanges()
         {
             string input = write("long.fodt", flatText(25));
             string output = Path.Combine(_folder, "long.pdf");
-            new Thread(killFirstOffice).Start();
+            string second = write("short.fodt", flatText(12));
 
             string trace = traced(() =>
                 {
                     using (var converter = new LibraryConverter())
                     {
+                        new Thread(killFirstOffice).Start();
                         converter.ToPdf(input, output, Extension.Odt);
+                        new Thread(killFirstOffice).Start();
+                        converter.ToPdf(second, second + ".pdf", Extension.Odt);
                     }
                 });
 
             Assert.Contains("Trying to save document page-by-page.", trace);
             Assert.Equal(25, pages(output));
+            Assert.Equal(12, pages(second + ".pdf"));
             Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "long_*.pdf"));
         }
 

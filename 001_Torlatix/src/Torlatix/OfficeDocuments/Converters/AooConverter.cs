@@ -154,6 +154,13 @@ namespace Torlatix.OfficeDocuments.Converters
         /// </summary>
         private void toPdfThread(string inputFile, string outputFile, Extension extension)
         {
+            // Each conversion starts in one piece, at the first range, with all retries and no
+            // parts of an earlier conversion.
+            _isRetry = false;
+            _lastProcessedPage = 0;
+            _retrySaveDocument = 0;
+            _retryLoadDocument = 0;
+            _listTempFiles.Clear();
             Exception exception = null;
             Thread thread = new Thread(() =>
                                       {
@@ -648,18 +655,21 @@ namespace Torlatix.OfficeDocuments.Converters
                 // starting a second one. Only processes not reported as 64-bit are inspected.
                 foreach (var process in Process.GetProcessesByName("soffice"))
                 {
-                    if (!process.HasExited)
+                    using (process)
                     {
-                        if (!process.Is64Bitness())
+                        if (!process.HasExited)
                         {
-                            string processDir = process.MainModule.FileName.GetParentDirectoryNameWithSlash();
-                            Trace.TraceInformation("ProcessDir {0}", processDir);
-                            if (
-                                string.Equals(processDir, _normalizedAooBinPath,
-                                              StringComparison.InvariantCultureIgnoreCase))
+                            if (!process.Is64Bitness())
                             {
-                                Trace.TraceInformation("{0}sofice.exe has already started.", _normalizedAooBinPath);
-                                return;
+                                string processDir = process.MainModule.FileName.GetParentDirectoryNameWithSlash();
+                                Trace.TraceInformation("ProcessDir {0}", processDir);
+                                if (
+                                    string.Equals(processDir, _normalizedAooBinPath,
+                                                  StringComparison.InvariantCultureIgnoreCase))
+                                {
+                                    Trace.TraceInformation("{0}sofice.exe has already started.", _normalizedAooBinPath);
+                                    return;
+                                }
                             }
                         }
                     }

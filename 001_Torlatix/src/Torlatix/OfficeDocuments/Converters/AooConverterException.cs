@@ -6,6 +6,7 @@ namespace Torlatix.OfficeDocuments.Converters
     /// Base type for conversion failures. The serialization constructor lets instances cross
     /// remoting boundaries.
     /// </summary>
+    [Serializable]
     class AooConverterException : Exception
     {
         public AooConverterException()
