@@ -4,10 +4,7 @@ namespace Torlatix.OfficeDocuments.Converters
 {
     class Consts
     {
-        /// <summary>
-        /// This equals int.MaxValue.
-        /// </summary>
-        public const int SemaphoreMaxCount = 2147483647;
+        public const int SemaphoreMaxCount = int.MaxValue;
         /// <summary>
         /// Registry key whose default value patchRegistry points at the configured bin path.
         /// </summary>
