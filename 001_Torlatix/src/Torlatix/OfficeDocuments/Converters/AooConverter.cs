@@ -466,7 +466,7 @@ namespace Torlatix.OfficeDocuments.Converters
                         Assembly.LoadFrom(Path.Combine(Settings.Default.AooBinPath, Consts.FilePath_cli_cppuhelper));
                         // Bootstrap runs on its own thread so it can be aborted after
                         // InitializeTimeout seconds. The abort is swallowed inside.
-                        Thread initializeThread = new Thread((() =>
+                        Thread initializeThread = new Thread(() =>
                             {
                                 try
                                 {
@@ -484,7 +484,7 @@ namespace Torlatix.OfficeDocuments.Converters
                                 {
                                     lastException = exception;
                                 }
-                            }));
+                            });
                         initializeThread.Start();
                         if (!initializeThread.Join(TimeSpan.FromSeconds(Settings.Default.InitializeTimeout)))
                         {
@@ -810,9 +810,9 @@ namespace Torlatix.OfficeDocuments.Converters
             {
                 // Entries are the same strings passed to storeToURL, so they go through
                 // RemovePrefixFile first. The first failed delete stops the loop.
-                foreach (string temPfile in _listTempFiles)
+                foreach (string tempFile in _listTempFiles)
                 {
-                    File.Delete(temPfile.RemovePrefixFile());
+                    File.Delete(tempFile.RemovePrefixFile());
                 }
             }
             catch (Exception exception)
