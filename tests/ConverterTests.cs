@@ -91,8 +91,8 @@ namespace Tests
             key.SetValue("", "/opt/office/program/");
             using (var converter = new LibraryConverter())
             {
-                Assert.Throws<FileNotFoundException>(() => converter.ToPdf(input + ".missing", input + ".pdf", Extension.TXT));
-                converter.ToPdf(input, input + ".pdf", Extension.TXT);
+                Assert.Throws<FileNotFoundException>(() => converter.ToPdf(input + ".missing", input + ".pdf", Extension.Txt));
+                converter.ToPdf(input, input + ".pdf", Extension.Txt);
             }
 
             Assert.Equal("/opt/office/program/", key.GetValue(""));
@@ -110,7 +110,7 @@ namespace Tests
 
             using (var converter = new LibraryConverter())
             {
-                var exception = Assert.Throws<TimeoutException>(() => converter.ToPdf(input, input + ".pdf", Extension.TXT));
+                var exception = Assert.Throws<TimeoutException>(() => converter.ToPdf(input, input + ".pdf", Extension.Txt));
                 Assert.Equal(string.Format(Resources.ConversionTimeout, 1), exception.Message);
             }
         }

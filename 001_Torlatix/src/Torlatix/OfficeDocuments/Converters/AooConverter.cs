@@ -627,19 +627,19 @@ namespace Torlatix.OfficeDocuments.Converters
         {
             switch (extension)
             {
-                case Extension.DOC:
-                case Extension.DOCX:
-                case Extension.TXT:
-                case Extension.RTF:
-                case Extension.HTML:
+                case Extension.Doc:
+                case Extension.Docx:
+                case Extension.Txt:
+                case Extension.Rtf:
+                case Extension.Html:
                 case Extension.Odt:
                     return "writer_pdf_Export";
-                case Extension.XLS:
-                case Extension.XLSX:
+                case Extension.Xls:
+                case Extension.Xlsx:
                 case Extension.Ods:
                     return "calc_pdf_Export";
-                case Extension.PPT:
-                case Extension.PPTX:
+                case Extension.Ppt:
+                case Extension.Pptx:
                 case Extension.Odp:
                     return "impress_pdf_Export";
             }
